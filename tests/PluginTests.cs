@@ -122,7 +122,7 @@ public class PluginTests : IDisposable
 
     private class GridWithoutBuildGrid
     {
-        public static int _gridVersion;
+        public static int _gridVersion = 0;
     }
 
     private class StateWithoutLastSelectedPlantName
