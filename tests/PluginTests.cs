@@ -34,12 +34,10 @@ public class PluginTests : IDisposable
     public void Dispose() => Console.SetOut(_console);
 
     // Creates the plug-in and sends it Awake, as the loader and Unity do.
-    private static PlantEasilyFixPlugin Start(string config = null)
+    private static void Start(string config = null)
     {
         if (config != null) File.WriteAllText(ConfigPath, config);
-        var plugin = new PlantEasilyFixPlugin();
-        typeof(PlantEasilyFixPlugin).GetMethod("Awake", Private).Invoke(plugin, null);
-        return plugin;
+        typeof(PlantEasilyFixPlugin).GetMethod("Awake", Private).Invoke(new PlantEasilyFixPlugin(), null);
     }
 
     private int Count(string text) => Regex.Matches(_log.ToString(), Regex.Escape(text)).Count;

@@ -55,9 +55,10 @@ namespace BepInEx.Configuration
             string section = "";
             foreach (string line in File.ReadAllLines(path).Select(l => l.Trim()))
             {
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.Contains("="))
-                    _read[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && eq >= 0)
+                    _read[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
         }
 
