@@ -18,15 +18,11 @@ namespace PlantEasilyFix
     ///
     /// 兼容性：纯 Harmony Postfix，不改游戏资产。
     /// </summary>
-    [BepInPlugin(Guid, "PlantEasily Fix", "1.1.0")]
+    [BepInPlugin(Guid, "PlantEasily Fix", Version)]
     public class PlantEasilyFixPlugin : BaseUnityPlugin
     {
         // ===== 插件元信息 =====
         public const string Guid = "fennono.PlantEasilyFix";
-        /// <summary>
-        /// Kept equal by hand to the version string passed to BepInPlugin above, since an attribute
-        /// argument cannot read this constant before it is declared here.
-        /// </summary>
         public const string Version = "1.1.0";
 
         internal static ManualLogSource L;
